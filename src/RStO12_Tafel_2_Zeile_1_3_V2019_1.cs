@@ -58,12 +58,6 @@ namespace Subassembly
                         compileCodes = true;
                     }
                 }
-                else
-                {
-                    // Library present but no template: nothing is loaded, so every forwarding
-                    // method later fails on a null MethodInfo.
-                    return;
-                }
             }
 
             if (compileCodes)
@@ -93,8 +87,7 @@ namespace Subassembly
         }
 
         /// <summary>
-        /// Any failure here is swallowed, leaving the fields null; callers then see a
-        /// NullReferenceException rather than the load error.
+        /// Any failure here is rethrown with its cause, so the class fails to initialize.
         /// </summary>
         private static void InitializeMethods(string dllFile)
         {
@@ -102,7 +95,7 @@ namespace Subassembly
             {
                 Assembly assembly = Assembly.LoadFrom(dllFile);
                 // Passing true makes GetType throw when the name is missing instead of returning
-                // null, which the catch below absorbs.
+                // null.
                 Type type = assembly.GetType("Autodesk.SubassemblyComposer.CivilRuntime.RStO12_Tafel_2_Zeile_1_3_V2019_1", true);
 
                 _DrawMethod = type.GetMethod("Draw");
@@ -112,9 +105,10 @@ namespace Subassembly
 
                 _subassemblyProxy = Activator.CreateInstance(type);
             }
-            catch (Exception)
+            catch (Exception e)
             {
                 // In case the actual dll is already opened by the user, the user is not able to create a proxy dll to enable the debugging feature.
+                throw new ApplicationException("Failed to load the proxy dll!", e);
             }
         }
 

@@ -73,6 +73,10 @@ namespace Tests
             EditTemplate(dir, "Redraw %", "Stale %", TimeSpan.FromMinutes(-1));
             Assert.Equal(0, Run(dir, out stdout, out stderr));
             Assert.Contains("Redraw " + Xaml, stdout);
+
+            File.Delete(Path.Combine(dir, "ProxyDllTemplate.tpl"));
+            Assert.Equal(0, Run(dir, out stdout, out stderr));
+            Assert.Contains("Redraw " + Xaml, stdout);
         }
 
         [Fact]
